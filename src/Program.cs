@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -17,7 +18,7 @@ using System.Windows.Forms;
 // build over the existing files, and opens the viewer again.
 static class Updater
 {
-	const string Site = "https://updates.example";
+	static readonly string Site = ConfigurationManager.AppSettings["Site"] ?? "https://updates.example";
 	const string ReleaseKeyN = "qbal4eQTvCLUitEDPLKVRALUOcxJOslu+ks3LBeOnQzT2E0xuX1D8iQ9suZbcfZdpx06Zhxx1JbwIvWuuKigmNtL/a0UqD+uXh6wR0lHd//FmWDIZCOOIjPP/FyKBU10ceNxGmEcXo/jujWiIq9sNAJs9IAAuvEnX39DIfh5aGNqbzZ78FqbQyL1s8zchsdqdMdlHUbeVSAXbx44DI/TCAstCPZUKvMI7k2lX2MhiAVi/Y7mtKUWV4FpK0mbf35vfX3T+Kn6sYdIyKYqJwJrV35ogf/gAG8K7L1sSDWJdt0dD1bEKDuYKeBwpxL2Unbf9mM1Ljh3EfwwgQK9OMSlYOjwup2vhcxeCVyKv3Ingw698tiuclyJX0cDrlsX2Kz72nFfMt6+F374aTpEODkq7cmDkyQy986+Q5IiuN0+CWO2yI0+0brFkDE5BdpcE1aYRFcCS5+qQ1BaMEig5CqnrbhKmWqZxdAGBBIOrWem45NwBWLIcDurF7ennUlnWuIX";
 	const string ReleaseKeyE = "AQAB";
 
@@ -255,7 +256,7 @@ static class Updater
 	{
 		try
 		{
-			using (var rsa = new RSACng())
+			using (var rsa = RSA.Create())
 			{
 				rsa.ImportParameters(new RSAParameters
 				{
