@@ -78,6 +78,8 @@ static class Updater
 	{
 		string dir = AppDomain.CurrentDomain.BaseDirectory;
 		string viewer = Path.Combine(dir, "PELTERELReplay.exe");
+		string work = null;
+		bool closed = false;
 		try
 		{
 			if (!File.Exists(viewer))
@@ -124,6 +126,7 @@ static class Updater
 				}
 				catch { }
 			}
+			closed = true;
 
 			// which file to take, its hash, and a signature over both -
 			// nothing is installed unless the signature checks out
@@ -140,10 +143,11 @@ static class Updater
 			if (pver != latest || phash == null || psig == null || !SigOk("pelterel-viewer-win|" + pver + "|" + phash, psig))
 			{
 				Done("This update couldn't be verified, so it wasn't installed. Try again later, or download it from updates.example.");
+				Start(viewer);
 				return;
 			}
 
-			string work = Path.Combine(Path.GetTempPath(), "pelterel-update-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			work = Path.Combine(Path.GetTempPath(), "pelterel-update-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 			Directory.CreateDirectory(work);
 			string zip = Path.Combine(work, "viewer.zip");
 
@@ -239,7 +243,9 @@ static class Updater
 		}
 		catch (Exception ex)
 		{
+			try { Directory.Delete(work, true); } catch { }
 			Done("The update didn't finish: " + ex.Message + "\nYou can always download it again from updates.example.");
+			if (closed) Start(viewer);
 		}
 	}
 

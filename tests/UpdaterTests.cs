@@ -128,8 +128,9 @@ public class UpdaterTests : IDisposable
 	{
 		Run(null, "1.1", running: true);
 		Assert.True(Until(() => Viewers().Length > 0));
+		int[] open = Viewers();
 		Assert.True(Until(() => Served().Contains("/api/sig")));
-		Assert.Empty(Viewers());
+		Assert.DoesNotContain(open[0], Viewers());
 		Thread.Sleep(3000);
 		Assert.Equal(new[] { "/api/version", "/api/sig" }, Served());
 		Assert.Equal(new[] { "PELTERELReplay.exe", "PELTERELUpdater.exe", "PELTERELUpdater.exe.config" },
