@@ -170,7 +170,7 @@ static class Updater
 					Say(string.Format("Downloading version {0}...  {1} / {2} MB", latest, e.BytesReceived >> 20,
 						e.TotalBytesToReceive > 0 ? (e.TotalBytesToReceive >> 20).ToString() : "?"));
 					// ProgressBar throws on values outside 0..Maximum (100 by default).
-					Ui(() => bar.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage)));
+					Ui(() => bar.Value = Math.Max(0, Math.Min(bar.Maximum, e.ProgressPercentage)));
 				};
 				c.DownloadFileCompleted += delegate(object s, AsyncCompletedEventArgs e)
 				{
